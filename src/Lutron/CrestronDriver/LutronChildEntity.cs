@@ -146,7 +146,7 @@ internal abstract class LutronChildEntity : ReflectedAttributeDriverEntity
         field = value;
         if (!Suppress)
         {
-            NotifyPropertyChanged(id, new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value));
+            NotifyPropertyChanged(id, new DriverEntityValue(value));
         }
     }
 
@@ -162,7 +162,7 @@ internal abstract class LutronChildEntity : ReflectedAttributeDriverEntity
         field = value;
         if (!Suppress)
         {
-            NotifyPropertyChanged(id, new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value));
+            NotifyPropertyChanged(id, new DriverEntityValue(value));
         }
     }
 
@@ -177,7 +177,7 @@ internal abstract class LutronChildEntity : ReflectedAttributeDriverEntity
         field = value;
         if (!Suppress)
         {
-            NotifyPropertyChanged(id, new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value));
+            NotifyPropertyChanged(id, new DriverEntityValue(value));
         }
     }
 
@@ -188,7 +188,7 @@ internal abstract class LutronChildEntity : ReflectedAttributeDriverEntity
     {
         if (!Suppress)
         {
-            NotifyPropertyChanged(id, new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value ?? string.Empty));
+            NotifyPropertyChanged(id, new DriverEntityValue(value ?? string.Empty));
         }
     }
 
@@ -196,7 +196,7 @@ internal abstract class LutronChildEntity : ReflectedAttributeDriverEntity
     {
         if (!Suppress)
         {
-            NotifyPropertyChanged(id, new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value));
+            NotifyPropertyChanged(id, new DriverEntityValue(value));
         }
     }
 
@@ -204,7 +204,7 @@ internal abstract class LutronChildEntity : ReflectedAttributeDriverEntity
     {
         if (!Suppress)
         {
-            NotifyPropertyChanged(id, new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value));
+            NotifyPropertyChanged(id, new DriverEntityValue(value));
         }
     }
 }
