@@ -126,7 +126,7 @@ namespace EvvoNia.Crestron.Licensing
             _msg = LicenseMessages.For(config.Locale);
 
             var rawStore = store ??
-                CrestronDataStoreLicenseStore.TryCreate(_log) ??
+                (ILicenseStore)CrestronDataStoreLicenseStore.TryCreate(_log) ??
                 new MemoryLicenseStore();
             _store = new SafeLicenseStore(rawStore, _log);
             _ownsTransport = transport == null;
