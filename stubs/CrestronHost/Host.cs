@@ -58,11 +58,9 @@ namespace EvvoNia.Lutron.CrestronHost
             Controller.PropertyChanged += (entity, property, value) => Publish(entity, property, value.ToString());
             Controller.EventRaised += Raised;
             Controller.DefinitionChanged += entity => Raised(entity, "$definition", null);
-            // The platform reads the root's properties once it holds the driver.
-            foreach (string id in Root.PropertyIds)
-            {
-                Publish(RootId, id, Root.GetPropertyValue(id)?.ToString() ?? string.Empty);
-            }
+            // The platform reads the properties of the root once it holds the driver, and of each child it adds.
+            Controller.EntityAdded += PublishAll;
+            PublishAll(RootId, Root);
 
             _configurationPath = Path.Combine(dataDirectory, ConfigurationFile);
             if (File.Exists(_configurationPath))
@@ -306,6 +304,14 @@ namespace EvvoNia.Lutron.CrestronHost
                 _output.WriteLine(entity + " " + property + " = " + Escape(value));
                 _output.Flush();
                 Monitor.PulseAll(_gate);
+            }
+        }
+
+        private void PublishAll(string entityId, ReflectedAttributeDriverEntity entity)
+        {
+            foreach (string id in entity.PropertyIds)
+            {
+                Publish(entityId, id, entity.GetPropertyValue(id)?.ToString() ?? string.Empty);
             }
         }
 

@@ -167,8 +167,10 @@ namespace EvvoNia.Lutron.Core
             LeapConnection connection;
             string host;
             LeapCredentials credentials;
+            bool changed;
             lock (_lock)
             {
+                (LeapState, int) before = (_state, _retrySeconds);
                 old = _runCts;
                 connection = _connection;
                 _runCts = null;
@@ -185,10 +187,12 @@ namespace EvvoNia.Lutron.Core
                 {
                     _state = IdleState();
                 }
+                changed = before != (_state, _retrySeconds);
             }
             old?.Cancel();
             connection?.Close("stopped");
-            RaiseStateChanged();
+            // Nothing is raised when the state stays as it was (say, not paired and configured again).
+            if (changed) RaiseStateChanged();
             if (run != null)
             {
                 CancellationToken ct = run.Token;

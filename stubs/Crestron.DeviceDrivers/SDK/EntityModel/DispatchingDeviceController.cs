@@ -56,6 +56,8 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public event Action<string, string, IDictionary<string, DriverEntityValue>> EventRaised;
         /// <summary>Entity id.</summary>
         public event Action<string> DefinitionChanged;
+        /// <summary>A child that was added, for the platform to read its properties.</summary>
+        public event Action<string, ReflectedAttributeDriverEntity> EntityAdded;
 
         public string DriverId { get; }
         public ConfigurableDriverEntity Root { get; }
@@ -117,6 +119,11 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
                     _attached[child.Id] = child.Entity;
                     Attach(child.Entity);
                 }
+            }
+
+            foreach (ConfigurableDriverEntity child in added)
+            {
+                EntityAdded?.Invoke(child.Id, child.Entity);
             }
         }
 
