@@ -84,12 +84,16 @@ namespace EvvoNia.Lutron.Tests
             return this;
         }
 
-        /// <summary>Paired, and every device of processor.json has its child.</summary>
+        /// <summary>Paired, every device of processor.json has its child, and discovery is over.</summary>
         public DriverRig Discovered()
         {
             Paired();
             Run("do $root discoverDevices");
             Expect("$root", "discoveredSummary", "4 lights, 2 shades, 2 keypads, 2 scenes");
+            // The summary shows before discovery has subscribed to the new keypad buttons.
+            DateTime end = DateTime.UtcNow + Wait;
+            while (Driver.Controller.IsDiscovering && DateTime.UtcNow < end) Thread.Sleep(20);
+            Assert.False(Driver.Controller.IsDiscovering);
             return this;
         }
 
