@@ -10,7 +10,6 @@ namespace EvvoNia.Lutron.LeapProcessor
 {
     public sealed partial class ProcessorStandIn
     {
-        private static readonly Regex OneZoneStatusUrl = new Regex(@"^/zone/(\d+)/status$");
         private static readonly Regex ZoneCommandUrl = new Regex(@"^/zone/(\d+)/commandprocessor$");
         private static readonly Regex ButtonCommandUrl = new Regex(@"^/(button|virtualbutton)/(\d+)/commandprocessor$");
         private static readonly Regex ButtonEventUrl = new Regex(@"^/button/(\d+)/status/event$");
@@ -164,8 +163,6 @@ namespace EvvoNia.Lutron.LeapProcessor
                 case "/zone/status":
                     return ("MultipleZoneStatus", Body("ZoneStatuses", _zones.Select(ZoneStatus)));
             }
-            Zone zone = FindZone(OneZoneStatusUrl.Match(url).Groups[1].Value);
-            if (zone != null) return ("OneZoneStatus", new Json { ["ZoneStatus"] = ZoneStatus(zone) });
             return null;
         }
 
