@@ -48,12 +48,12 @@ namespace EvvoNia.Lutron.Tests
             setup?.Invoke(Driver);
         }
 
-        /// <summary>Starts (or starts again, with the same root) the processor; edit changes its device data first.</summary>
-        public void StartProcessor(Action<Dictionary<string, object>> edit = null)
+        /// <summary>Starts (or starts again, with the same root unless newRoot) the processor; edit changes its device data first.</summary>
+        public void StartProcessor(Action<Dictionary<string, object>> edit = null, bool newRoot = false)
         {
             var data = (Dictionary<string, object>)MiniJson.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "processor.json")));
             edit?.Invoke(data);
-            Processor = new ProcessorStandIn(Address, data, null, Processor?.Root);
+            Processor = new ProcessorStandIn(Address, data, null, newRoot ? null : Processor?.Root);
             Processor.Start();
         }
 

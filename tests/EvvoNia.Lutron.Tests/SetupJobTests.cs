@@ -107,6 +107,11 @@ namespace EvvoNia.Lutron.Tests
             int connected = Lines(rig, "$root connectionStatus = Connected");
             rig.Run("do $root reconnect");
             Assert.True(WaitUntil(() => Lines(rig, "$root connectionStatus = Connected") > connected), "connected again after reconnect");
+
+            // Another processor at the address, with a root other than the pairing's, is refused.
+            rig.Processor.Dispose();
+            rig.StartProcessor(newRoot: true);
+            rig.Expect("$root", "lastError", v => v.Contains("certificate"), "the processor's certificate refused");
         }
 
         [Fact]

@@ -275,7 +275,7 @@ namespace EvvoNia.Lutron.Core
         {
             X509Certificate2 certificate = LeapCrypto.CreateClientCertificate(
                 credentials.CertificatePem, credentials.PrivateKeyPem, out string _);
-            Stream stream = await OpenStreamAsync(host, LeapProtocol.LeapPort, certificate, ct).ConfigureAwait(false);
+            Stream stream = await OpenStreamAsync(host, LeapProtocol.LeapPort, certificate, credentials.RootPem, ct).ConfigureAwait(false);
             var connection = new LeapConnection(stream, _trace);
             connection.MessageReceived += OnMessage;
             connection.Closed += reason => closed.TrySetResult(reason);
@@ -321,14 +321,14 @@ namespace EvvoNia.Lutron.Core
         }
 
         /// <summary>Opens a stream, bounded by the request timeout as well as by ct.</summary>
-        private async Task<Stream> OpenStreamAsync(string host, int port, X509Certificate2 certificate, CancellationToken ct)
+        private async Task<Stream> OpenStreamAsync(string host, int port, X509Certificate2 certificate, string rootPem, CancellationToken ct)
         {
             using (var open = CancellationTokenSource.CreateLinkedTokenSource(ct))
             {
                 open.CancelAfter(RequestTimeout);
                 try
                 {
-                    return await _streams.OpenAsync(host, port, certificate, open.Token).ConfigureAwait(false);
+                    return await _streams.OpenAsync(host, port, certificate, rootPem, open.Token).ConfigureAwait(false);
                 }
                 catch (Exception) when (open.IsCancellationRequested && !ct.IsCancellationRequested)
                 {
@@ -434,7 +434,7 @@ namespace EvvoNia.Lutron.Core
                 string csr = LeapCrypto.CreateCsr(key, DisplayName);
 
                 Progress(PairingStep.Connecting, null);
-                Stream stream = await OpenStreamAsync(host, LeapProtocol.PairingPort, null, ct).ConfigureAwait(false);
+                Stream stream = await OpenStreamAsync(host, LeapProtocol.PairingPort, null, null, ct).ConfigureAwait(false);
                 connection = new LeapConnection(stream, _trace);
                 var pressed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 connection.MessageReceived += msg =>

@@ -10,7 +10,7 @@ namespace EvvoNia.Lutron.Core
     public sealed class TlsLeapStreamFactory : ILeapStreamFactory
     {
         public async Task<System.IO.Stream> OpenAsync(string host, int port,
-            X509Certificate2 clientCertificate, CancellationToken ct)
+            X509Certificate2 clientCertificate, string rootPem, CancellationToken ct)
         {
             var tcp = new TcpClient { NoDelay = true };
             try
@@ -23,8 +23,12 @@ namespace EvvoNia.Lutron.Core
                 ct.ThrowIfCancellationRequested();
                 SetKeepAlive(tcp.Client);
 
+                // Once paired, the processor must show a certificate issued by the root it gave at
+                // pairing; it is not issued for the address it is reached at, so only the issuer
+                // is checked. Without a root (pairing, an imported pair) there is nothing to check.
+                X509Certificate2 root = string.IsNullOrEmpty(rootPem) ? null : X509Certificate2.CreateFromPem(rootPem);
                 var ssl = new SslStream(tcp.GetStream(), false,
-                    (sender, certificate, chain, errors) => true,
+                    (sender, certificate, chain, errors) => root == null || IssuedBy(root, certificate),
                     (sender, targetHost, localCertificates, remoteCertificate,
                         acceptableIssuers) => clientCertificate);
 
@@ -50,6 +54,18 @@ namespace EvvoNia.Lutron.Core
             }
         }
 
+        static bool IssuedBy(X509Certificate2 root, X509Certificate certificate)
+        {
+            using (var chain = new X509Chain())
+            using (var presented = new X509Certificate2(certificate))
+            {
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                chain.ChainPolicy.CustomTrustStore.Add(root);
+                return chain.Build(presented);
+            }
+        }
+
         static void SetKeepAlive(Socket socket)
         {
             try
@@ -66,7 +82,7 @@ namespace EvvoNia.Lutron.Core
     public sealed class PlainLeapStreamFactory : ILeapStreamFactory
     {
         public async Task<System.IO.Stream> OpenAsync(string host, int port,
-            X509Certificate2 clientCertificate, CancellationToken ct)
+            X509Certificate2 clientCertificate, string rootPem, CancellationToken ct)
         {
             var tcp = new TcpClient { NoDelay = true };
             try
