@@ -30,7 +30,7 @@ namespace EvvoNia.Lutron.CrestronDriver
         private readonly string[] _status = new string[MaxButtons];
         /// <summary>
         /// Keyed by event id such as "button3Hold"; rebuilt with the command set whenever the
-        /// button layout changes, so a lookup may miss while definitions are being replaced.
+        /// button layout changes, under DefinitionLock, which lookups take too.
         /// </summary>
         private readonly Dictionary<string, ManuallyRaisedEventInstance> _events = new Dictionary<string, ManuallyRaisedEventInstance>(StringComparer.Ordinal);
         private readonly HashSet<string> _commands = new HashSet<string>(StringComparer.Ordinal);
@@ -214,9 +214,12 @@ namespace EvvoNia.Lutron.CrestronDriver
         private void RaiseEvent(int index, string suffix)
         {
             ManuallyRaisedEventInstance evt;
-            if (!_events.TryGetValue("button" + Slot(index) + suffix, out evt))
+            using (DefinitionLock.Enter())
             {
-                return;
+                if (!_events.TryGetValue("button" + Slot(index) + suffix, out evt))
+                {
+                    return;
+                }
             }
 
             try

@@ -46,6 +46,8 @@ namespace EvvoNia.Lutron.CrestronDriver
         /// </summary>
         private double? _pendingLevel;
         private double? _pendingKelvin;
+        /// <summary>Guards the pending values, set on the command thread and sent from the timers.</summary>
+        private readonly object _pendingLock = new object();
 
         private bool _isOn;
         private bool _isDimmable;
@@ -184,7 +186,7 @@ namespace EvvoNia.Lutron.CrestronDriver
             // Out-of-range values are clamped to 0–100 instead of being rejected; for example, 130
             // becomes 100.
             value = Math.Max(0, Math.Min(100, value));
-            _pendingLevel = value;
+            lock (_pendingLock) _pendingLevel = value;
             PublishLevel(value);
             // Each call pushes the flush 250 ms later, so only the last value in a burst is sent.
             _levelTimer.Change(Debounce, Timeout.InfiniteTimeSpan);
@@ -215,7 +217,7 @@ namespace EvvoNia.Lutron.CrestronDriver
             }
 
             value = Math.Max(MinKelvin, Math.Min(MaxKelvin, value));
-            _pendingKelvin = value;
+            lock (_pendingLock) _pendingKelvin = value;
             PublishKelvin(value);
             _kelvinTimer.Change(Debounce, Timeout.InfiniteTimeSpan);
         }
@@ -396,15 +398,16 @@ namespace EvvoNia.Lutron.CrestronDriver
                 PublishLevel(state.Level.Value);
             }
 
-            // When the light comes on, circadian sets its colour temperature right away.
-            if (wasOn == false && _isOn && _circadian)
-            {
-                ApplyCircadian(true);
-            }
-
             if (state.Kelvin.HasValue && _pendingKelvin.HasValue == false)
             {
                 PublishKelvin(state.Kelvin.Value);
+            }
+
+            // When the light comes on, circadian sets its colour temperature right away, against
+            // the kelvin just reported.
+            if (wasOn == false && _isOn && _circadian)
+            {
+                ApplyCircadian(true);
             }
         }
 
@@ -544,27 +547,36 @@ namespace EvvoNia.Lutron.CrestronDriver
 
         private void FlushLevel()
         {
-            if (_pendingLevel.HasValue == false)
+            double value;
+            // Read and cleared in one step, so a newer slider value is not cleared unsent.
+            lock (_pendingLock)
             {
-                return;
-            }
+                if (_pendingLevel.HasValue == false)
+                {
+                    return;
+                }
 
-            var value = _pendingLevel.Value;
-            // Cleared before sending, so a processor report that arrives after the send is
-            // accepted again.
-            _pendingLevel = null;
+                value = _pendingLevel.Value;
+                // Cleared before sending, so a processor report that arrives after the send is
+                // accepted again.
+                _pendingLevel = null;
+            }
             Controller.SetLightLevel(_zone.Id, value, UiFadeSeconds);
         }
 
         private void FlushKelvin()
         {
-            if (_pendingKelvin.HasValue == false)
+            double value;
+            lock (_pendingLock)
             {
-                return;
-            }
+                if (_pendingKelvin.HasValue == false)
+                {
+                    return;
+                }
 
-            var value = _pendingKelvin.Value;
-            _pendingKelvin = null;
+                value = _pendingKelvin.Value;
+                _pendingKelvin = null;
+            }
             // Rounded to a whole kelvin for the processor; for example, 2749.6 is sent as 2750.
             Controller.SetColorTemperature(_zone.Id, (int)Math.Round(value), UiFadeSeconds);
         }

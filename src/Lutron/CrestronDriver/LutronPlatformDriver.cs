@@ -35,6 +35,11 @@ namespace EvvoNia.Lutron.CrestronDriver
         static readonly TimeSpan ConfirmWindow = TimeSpan.FromSeconds(10);
 
         readonly object _lock = new object();
+        /// <summary>
+        /// Held while ConnectionStatus is worked out and set, so a text worked out on another
+        /// thread before a state change cannot replace the one set after it.
+        /// </summary>
+        readonly object _statusLock = new object();
         readonly DriverArgs _args;
         readonly DriverImplementationResources _resources;
         readonly DriverControllerLogger _logger;
@@ -531,7 +536,7 @@ namespace EvvoNia.Lutron.CrestronDriver
                 return;
             // The current imported certificate is marked as already used so the next Apply does
             // not reimport the pairing just forgotten.
-            _settings.ImportedFingerprint = Fingerprint(_importCert);
+            _settings?.ImportedFingerprint = Fingerprint(_importCert);
             _controller?.ForgetPairing();
             AdvancedStatus = Strings.Done;
         }
@@ -621,7 +626,7 @@ namespace EvvoNia.Lutron.CrestronDriver
                 return;
 
             var online = controller.IsOnline;
-            ConnectionStatus = StateText(controller);
+            lock (_statusLock) ConnectionStatus = StateText(controller);
             LastError = controller.LastError;
             // Only shown once a serial or model is known; the LEAP version is appended only when
             // present.
@@ -859,9 +864,10 @@ namespace EvvoNia.Lutron.CrestronDriver
                 // Add or Remove returning false means no change, so nothing is saved or logged.
                 if ((on ? _circadianZones.Add(zoneId) : _circadianZones.Remove(zoneId)) == false)
                     return;
+                // Saved under the lock, so the set is not changed while it is copied and two
+                // changes are saved in the order they were made.
+                _settings?.SaveCircadianZones(_circadianZones.ToList());
             }
-            // The list is saved outside the lock.
-            _settings?.SaveCircadianZones(_circadianZones.ToList());
             LogInfo("Circadiano " + (on ? "ligado" : "desligado") + " na zona " + zoneId);
         }
 
@@ -986,7 +992,7 @@ namespace EvvoNia.Lutron.CrestronDriver
             {
                 // The controller may be disposed by the time this runs.
                 if (!_disposed && _controller != null)
-                    ConnectionStatus = StateText(_controller);
+                    lock (_statusLock) ConnectionStatus = StateText(_controller);
             });
         }
 

@@ -34,6 +34,7 @@ namespace EvvoNia.Lutron.CrestronDriver
         private LutronZone _zone;
         private double _position;
         private double? _pendingPosition;
+        private readonly object _pendingLock = new object();
         private bool _isOpen;
         private bool _isPositional;
         private bool _hasLinks;
@@ -115,7 +116,7 @@ namespace EvvoNia.Lutron.CrestronDriver
             }
             // Keeping the pending value also makes ApplyState ignore zone levels until the flush,
             // so the slider does not jump back mid-drag.
-            _pendingPosition = value;
+            lock (_pendingLock) _pendingPosition = value;
             PublishPosition(value);
             // Each call re-arms the same one-shot timer, so a drag of many steps sends one
             // position 400 ms after the last step.
@@ -256,11 +257,15 @@ namespace EvvoNia.Lutron.CrestronDriver
 
         private void FlushPosition()
         {
-            // Runs on a timer thread; reading into a local before clearing means a value is sent
-            // at most once per arming.
-            double? value = _pendingPosition;
-            if (value == null) return;
-            _pendingPosition = null;
+            // Runs on a timer thread; reading and clearing under the lock SetPosition sets it
+            // under means a value is sent at most once per arming, and a newer one is not lost.
+            double? value;
+            lock (_pendingLock)
+            {
+                value = _pendingPosition;
+                if (value == null) return;
+                _pendingPosition = null;
+            }
             Controller.SetShadePosition(_zone.Id, value.Value);
         }
 
