@@ -284,7 +284,7 @@ namespace EvvoNia.Lutron.Core
                     byte[] certModulus = rsa.ExportParameters(false).Modulus;
                     // Leading zeros are trimmed so that encodings of the same modulus with and
                     // without a sign byte compare equal.
-                    return Trim(certModulus).AsSpanEquals(Trim(k.Modulus));
+                    return Trim(certModulus).BytesEqual(Trim(k.Modulus));
                 }
             }
             catch { return false; }
@@ -300,7 +300,7 @@ namespace EvvoNia.Lutron.Core
             return t;
         }
 
-        private static bool AsSpanEquals(this byte[] a, byte[] b)
+        private static bool BytesEqual(this byte[] a, byte[] b)
         {
             if (a.Length != b.Length) return false;
             for (int i = 0; i < a.Length; i++) if (a[i] != b[i]) return false;

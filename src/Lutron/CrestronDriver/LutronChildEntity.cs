@@ -40,7 +40,7 @@ internal abstract class LutronChildEntity : ReflectedAttributeDriverEntity
 
     protected LutronPlatformDriver Platform { get; }
     protected LutronController Controller => Platform.Controller;
-    protected Strings S => Platform.Strings;
+    protected Strings Strings => Platform.Strings;
     /// <summary>
     /// Notifications stay off until Start, so property changes made during construction are stored
     /// but not published.
@@ -116,7 +116,7 @@ internal abstract class LutronChildEntity : ReflectedAttributeDriverEntity
 
     public virtual void Refresh()
     {
-        LabelProperties.NotifyAll(NotifyPropertyChanged, S);
+        LabelProperties.NotifyAll(NotifyPropertyChanged, Strings);
     }
 
     /// <summary>

@@ -118,7 +118,7 @@ namespace EvvoNia.Lutron.CrestronDriver
             DeviceLabel = keypad.Label;
             // Counts every button the processor reports, including any beyond MaxButtons that are
             // not exposed.
-            TileStatus = keypad.Buttons.Count.ToString(CultureInfo.InvariantCulture) + (S.IsPortuguese ? " botões" : " buttons");
+            TileStatus = keypad.Buttons.Count.ToString(CultureInfo.InvariantCulture) + (Strings.IsPortuguese ? " botões" : " buttons");
 
             for (var i = 0; i < MaxButtons; i++)
             {
@@ -154,26 +154,26 @@ namespace EvvoNia.Lutron.CrestronDriver
             }
 
             // Unknown event types give null: they still update the status text but raise no event.
-            var event2 = EventSuffix(eventType);
+            var suffix = EventSuffix(eventType);
             var click = false;
 
             lock (_holdLock)
             {
-                if (event2 == "Press")
+                if (suffix == "Press")
                 {
                     // A plain press carries no hold state, so press/release/hold are derived
                     // from the press/release edges and a timer.
                     _held[index] = false;
                     StartHoldTimer(index);
                 }
-                else if (event2 == "Release")
+                else if (suffix == "Release")
                 {
                     // A click is a release that arrives while the hold timer is still pending and
                     // no hold has fired. A second release after the timer is gone is not a click.
                     click = _holdTimers[index] != null && !_held[index];
                     StopHoldTimer(index);
                 }
-                else if (event2 == "Hold")
+                else if (suffix == "Hold")
                 {
                     // A hold reported by the processor cancels the local timer so the hold is not
                     // raised twice; if the timer already raised it, this one is swallowed.
@@ -189,7 +189,7 @@ namespace EvvoNia.Lutron.CrestronDriver
 
             // Raised outside the lock so event handlers cannot block timer callbacks or other
             // button edges.
-            Raise(index, eventType, event2);
+            Raise(index, eventType, suffix);
             if (click)
             {
                 // Click comes after Release, so handlers see release then click for one short
@@ -201,7 +201,7 @@ namespace EvvoNia.Lutron.CrestronDriver
         private void Raise(int index, string eventType, string suffix)
         {
             var n = Slot(index);
-            var status = S.ButtonEvent(eventType);
+            var status = Strings.ButtonEvent(eventType);
             _status[index] = status;
             Notify("btn" + n + "Status", status);
 

@@ -453,7 +453,7 @@ namespace EvvoNia.Lutron.CrestronDriver
             var kelvin = EvvoNia.Lutron.Core.Circadian.Kelvin(Platform.Now);
             // The label is updated even while the light is off or a manual value is pending, so it
             // always shows the current target.
-            CircadianLabel = S.CircadianNow(kelvin);
+            CircadianLabel = Strings.CircadianNow(kelvin);
 
             // No command while off, while a manual kelvin is waiting to be sent, or when the
             // change is under 50 K; for example, 3020 K against 3000 K sends nothing.
@@ -511,20 +511,20 @@ namespace EvvoNia.Lutron.CrestronDriver
 
             if (_isOn == false)
             {
-                TileStatus = S.Off;
+                TileStatus = Strings.Off;
             }
             else if (_isRelay)
             {
-                TileStatus = S.On;
+                TileStatus = Strings.On;
             }
             else if (_isCct)
             {
                 // The kelvin is truncated for display; for example, 2749.9 shows as 2749.
-                TileStatus = S.Percent(_level) + " • " + S.Kelvin((int)_kelvin);
+                TileStatus = Strings.Percent(_level) + " • " + Strings.Kelvin((int)_kelvin);
             }
             else
             {
-                TileStatus = S.Percent(_level);
+                TileStatus = Strings.Percent(_level);
             }
         }
 

@@ -163,7 +163,7 @@ namespace EvvoNia.Lutron.CrestronDriver
 
         [EntityCommand(Id = "stop", FriendlyName = "Stop")]
         [EntityCommandMetadata(Programmable = true)]
-        public void Stop_()
+        public void StopShade()
         {
             // Stop is not gated by Blocked(), unlike open and close, and never publishes a
             // position.
@@ -199,7 +199,7 @@ namespace EvvoNia.Lutron.CrestronDriver
             // them.
             if (_isPositional) return;
             _motion = motion;
-            MotionLabel = S.Motion(motion);
+            MotionLabel = Strings.Motion(motion);
             if (motion == ShadeMotion.Opened || motion == ShadeMotion.Opening) IsOpen = true;
             else if (motion == ShadeMotion.Closed || motion == ShadeMotion.Closing) IsOpen = false;
             UpdateTile();
@@ -232,14 +232,14 @@ namespace EvvoNia.Lutron.CrestronDriver
                 Notify("position", position);
             }
             IsOpen = position > 0;
-            MotionLabel = position <= 0 ? S.Closed : position >= 100 ? S.Opened : S.Percent(position);
+            MotionLabel = position <= 0 ? Strings.Closed : position >= 100 ? Strings.Opened : Strings.Percent(position);
             UpdateTile();
         }
 
         private void UpdateTile()
         {
             TileStatus = _isPositional
-                ? _position <= 0 ? S.Closed : _position >= 100 ? S.Opened : S.Percent(_position)
+                ? _position <= 0 ? Strings.Closed : _position >= 100 ? Strings.Opened : Strings.Percent(_position)
                 : _motionLabel;
             if (_isPositional)
                 TileIcon = _position <= 0 ? "icShadesClosed" : _position >= 100 ? "icShadesOpen" : "icShadesSemiOpen";
@@ -275,12 +275,12 @@ namespace EvvoNia.Lutron.CrestronDriver
         {
             LutronProject project = Controller.Project;
 
-            var buttonOptions = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>(string.Empty, S.NoLink) };
+            var buttonOptions = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>(string.Empty, Strings.NoLink) };
             buttonOptions.AddRange(project.Keypads
                 .SelectMany(k => k.Buttons.Select(b => new KeyValuePair<string, string>(b.Id, k.Label + " / " + b.Name)))
                 .OrderBy(kv => kv.Value, StringComparer.CurrentCulture));
 
-            var functionOptions = Functions.Select(f => new KeyValuePair<string, string>(f.ToString(), S.Function(f))).ToList();
+            var functionOptions = Functions.Select(f => new KeyValuePair<string, string>(f.ToString(), Strings.Function(f))).ToList();
 
             // Key fingerprints every button id, label and function label; an unchanged key skips
             // rebuilding the definitions.
