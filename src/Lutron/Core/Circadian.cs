@@ -28,8 +28,7 @@ namespace EvvoNia.Lutron.Core
 
             // Rounded to 50 K steps: at 8:30, x is 0.5, smoothstep gives 0.5, 2700 + 2300 × 0.5 =
             // 3850 K.
-            int k = (int)(Math.Round((WarmKelvin + (CoolKelvin - WarmKelvin) * cool) / 50.0) * 50);
-            return k;
+            return (int)(Math.Round((WarmKelvin + (CoolKelvin - WarmKelvin) * cool) / 50.0) * 50);
         }
 
         // smoothstep: transição sem degrau perceptível entre frio e quente

@@ -69,7 +69,7 @@ namespace EvvoNia.Lutron.Core
         {
             // The reader runs on the thread pool so Start returns at once. However the read loop
             // ends, it finishes by calling Close.
-            Task.Run((Func<Task>)ReadLoopAsync);
+            Task.Run(ReadLoopAsync);
         }
 
         /// <summary>

@@ -120,7 +120,7 @@ namespace EvvoNia.Lutron.Core
             string id = IdFromHref(bs.Obj("Button"));
             string ev = bs.Obj("ButtonEvent").Str("EventType");
             // Both a button id and an event type are required, otherwise null is returned.
-            return id != null && ev != null ? (id, ev) : ((string, string)?)null;
+            return id != null && ev != null ? (id, ev) : null;
         }
 
         // --- Command builders ---------------------------------------------

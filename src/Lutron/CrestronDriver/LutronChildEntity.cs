@@ -90,7 +90,7 @@ internal abstract class LutronChildEntity : ReflectedAttributeDriverEntity
         OnlineIndicatorIsOnline = Controller.IsOnline;
         // Passing null instance and lookup follows how the property is registered here; an empty
         // value is not published.
-        DriverEntityValue? uiValue = ((PropertyInstance)_uiDefinition).GetValue(null, null);
+        DriverEntityValue? uiValue = _uiDefinition.GetValue(null, null);
         if (uiValue.HasValue)
         {
             NotifyPropertyChanged("extension:uiDefinition", uiValue.Value);

@@ -73,7 +73,7 @@ namespace EvvoNia.Lutron.CrestronDriver
             AddProperty(
                 this,
                 "colorTemperature",
-                DynamicDefinitions.Number("Color Temperature", 1400, 10000, 100, "K", e => ((LutronLightEntity)e)._kelvin));
+                DynamicDefinitions.Number("Color Temperature", MinKelvin, MaxKelvin, 100, "K", e => ((LutronLightEntity)e)._kelvin));
 
             ApplyZone(zone);
             // The last known processor state gives an initial level and kelvin without waiting for
@@ -465,7 +465,7 @@ namespace EvvoNia.Lutron.CrestronDriver
             PublishKelvin(kelvin);
             // An immediate update fades over 1 s, a clock-driven one over CircadianFadeSeconds so
             // the shift is gradual.
-            Controller.SetColorTemperature(_zone.Id, kelvin, immediate ? 1 : CircadianFadeSeconds);
+            Controller.SetColorTemperature(_zone.Id, kelvin, immediate ? UiFadeSeconds : CircadianFadeSeconds);
         }
 
         private void Resync()

@@ -778,7 +778,7 @@ namespace EvvoNia.Lutron.CrestronDriver
                     else
                     {
                         LutronChildEntity child = isLight
-                            ? (LutronChildEntity)NewLight(id, zone)
+                            ? NewLight(id, zone)
                             : new LutronShadeEntity(id, zone, this, _resources, _args.DriverDataDirectoryPath);
                         _children[id] = child;
                         additions.Add(new ConfigurableDriverEntity(id, child, null));
