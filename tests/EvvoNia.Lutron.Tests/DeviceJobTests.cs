@@ -11,11 +11,11 @@ using Xunit;
 
 namespace EvvoNia.Lutron.Tests
 {
-    /// <summary>Jobs 7–15 of JOBS.md: discovery, lights, circadian, shades, links, keypads, scenes, refresh, licence.</summary>
+    /// <summary>The device jobs through the host: discovery, lights, circadian, shades, links, keypads, scenes, refresh, licence.</summary>
     public class DeviceJobTests
     {
         [Fact]
-        public void Job07_discovery_makes_a_child_per_device_and_drops_one_that_is_gone()
+        public void Discovery_makes_a_child_per_device_and_drops_one_that_is_gone()
         {
             using var rig = new DriverRig().Discovered();
             Assert.Equal(new[] { "keypad_12", "keypad_20", "light_5", "light_6", "light_7", "light_8", "shade_10", "shade_9" }, rig.Host.ChildIds);
@@ -37,7 +37,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job08_light_commands_reach_the_processor_and_its_status_comes_back()
+        public void Light_commands_reach_the_processor_and_its_status_comes_back()
         {
             using var rig = new DriverRig().Discovered();
             // A slider burst sends only its last value.
@@ -70,7 +70,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job09_circadian_sends_the_kelvin_of_now_and_a_manual_kelvin_turns_it_off()
+        public void Circadian_sends_the_kelvin_of_now_and_a_manual_kelvin_turns_it_off()
         {
             using var rig = new DriverRig().Discovered();
             DateTime now = new DateTime(2026, 3, 2, 8, 30, 0);
@@ -89,7 +89,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job10_shades_move_by_level_or_by_travel_time()
+        public void Shades_move_by_level_or_by_travel_time()
         {
             using var rig = new DriverRig().Discovered();
             Sends(rig, "do shade_9 open", "zone 9 GoToLevel 100");
@@ -113,7 +113,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job11_a_keypad_button_moves_its_linked_shade_and_links_survive_rediscovery()
+        public void A_keypad_button_moves_its_linked_shade_and_links_survive_rediscovery()
         {
             using var rig = new DriverRig().Discovered();
             rig.Run("do shade_10 setLink1Button 14");
@@ -132,7 +132,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job12_keypad_press_reaches_the_processor_and_button_events_are_raised()
+        public void Keypad_press_reaches_the_processor_and_button_events_are_raised()
         {
             using var rig = new DriverRig().Discovered();
             Sends(rig, "do keypad_12 pressButton1", "button 14 PressAndRelease");
@@ -152,7 +152,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job13_scenes_press_the_processor_virtual_buttons()
+        public void Scenes_press_the_processor_virtual_buttons()
         {
             using var rig = new DriverRig().Discovered();
             rig.Run("do $root setSelectedScene 101");
@@ -162,7 +162,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job14_refresh_all_reads_every_zone_state_again()
+        public void Refresh_all_reads_every_zone_state_again()
         {
             var read = new List<string>();
             using var rig = new DriverRig(setup: d => d.ControllerSetup = c => c.ZoneChanged += z => { lock (read) read.Add(z.ZoneId); });
@@ -178,7 +178,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job15_licence_trial_refused_key_and_commands_blocked_when_off()
+        public void Licence_trial_refused_key_and_commands_blocked_when_off()
         {
             var transport = new RefusingTransport();
             var scheduler = new ManualScheduler();

@@ -8,7 +8,7 @@ using Xunit;
 namespace EvvoNia.Lutron.Tests
 {
     /// <summary>
-    /// Jobs 1–6 and 16–18 of JOBS.md: load, configure, language, pair, import, connection,
+    /// The setup jobs through the host: load, configure, language, pair, import, connection,
     /// forget pairing / clear discovery, restart, factory reset.
     /// </summary>
     public class SetupJobTests
@@ -16,7 +16,7 @@ namespace EvvoNia.Lutron.Tests
         private const string Blank = "The Lutron processor IP address is required.";
 
         [Fact]
-        public void Job01_the_host_loads_the_driver_not_configured()
+        public void The_host_loads_the_driver_not_configured()
         {
             using var rig = new DriverRig(startProcessor: false);
             Assert.Equal("Não configurado: informe o IP do processador", rig.Host.Value("$root", "connectionStatus"));
@@ -24,7 +24,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job02_settings_are_taken_and_a_blank_ip_is_refused()
+        public void Settings_are_taken_and_a_blank_ip_is_refused()
         {
             using var rig = new DriverRig(startProcessor: false);
             rig.Run("config IpAddress=" + rig.Address + " Language=en_US ShadeTravelTime=20");
@@ -41,7 +41,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job03_a_language_change_republishes_status_labels_and_tiles()
+        public void A_language_change_republishes_status_labels_and_tiles()
         {
             using var rig = new DriverRig().Discovered();
             rig.Run("config Language=pt_BR");
@@ -60,7 +60,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job04_pairing_walks_every_step_then_connects()
+        public void Pairing_walks_every_step_then_connects()
         {
             using var rig = new DriverRig().Paired();
             string printed = rig.Printed;
@@ -73,7 +73,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job05_an_imported_pair_connects_and_a_mismatched_one_changes_nothing()
+        public void An_imported_pair_connects_and_a_mismatched_one_changes_nothing()
         {
             using var rig = new DriverRig().Paired();
             LeapCredentials paired = rig.Driver.Controller.Credentials;
@@ -94,7 +94,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job06_the_connection_shows_the_processor_retries_and_reconnects()
+        public void The_connection_shows_the_processor_retries_and_reconnects()
         {
             using var rig = new DriverRig().Paired();
             rig.Expect("$root", "processorInfo", "Stand-in Processor - SP-1000 - serial 90000001 - LEAP 03.247");
@@ -115,7 +115,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job16_forget_pairing_and_clear_discovery_need_a_second_press()
+        public void Forget_pairing_and_clear_discovery_need_a_second_press()
         {
             using var rig = new DriverRig().Discovered();
             rig.Run("do $root forgetPairing");
@@ -139,7 +139,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job17_a_restart_brings_back_pairing_children_and_circadian()
+        public void A_restart_brings_back_pairing_children_and_circadian()
         {
             using var rig = new DriverRig().Discovered();
             rig.Run("do light_7 circadianOn");
@@ -154,7 +154,7 @@ namespace EvvoNia.Lutron.Tests
         }
 
         [Fact]
-        public void Job18_factory_reset_stops_the_controller_not_configured()
+        public void Factory_reset_stops_the_controller_not_configured()
         {
             using var rig = new DriverRig().Paired();
             rig.Run("factory");
